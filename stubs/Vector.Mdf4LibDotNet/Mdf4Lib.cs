@@ -1,4 +1,4 @@
-// Stands in for Vector's MDF4 Lib: sorts MDF 4 files whose data lie in one DT block a data group.
+// Stands in for Vector's MDF4 Lib: sorts MDF 4 files whose data groups each keep their records in one DT block.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,9 +7,20 @@ using System.Text;
 
 namespace Vector.Mdf4LibDotNet
 {
-  public enum ErrorCode { errOK, errSortingNotNecessary, errInvalidMDFStructure }
+  public enum ErrorCode
+  {
+    errOK,
+    errSortingNotNecessary,
+    errInvalidMDFStructure
+  }
 
-  public enum LogSinkLevel { level_info, level_warning, level_error, level_fatal }
+  public enum LogSinkLevel
+  {
+    level_info,
+    level_warning,
+    level_error,
+    level_fatal
+  }
 
   public interface ILogSink : IDisposable
   {
