@@ -39,12 +39,12 @@ namespace RENDANOR.MDF.Sorter
       _logSink.OnLogEntry(LogSinkLevel.level_error, e.Exception.ToString());
       if (e.Exception.Message.Contains(ErrorCode.errSortingNotNecessary.ToString()))
       {
-        DXMessageBox.Show("MDF-File already sorted!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+        DXMessageBox.Show("MDF-File already sorted!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
       }
       else
       {
         DXMessageBox.Show("We are sorry for the inconvenience but an unexpected error happend just right now." + "\n" +
-                          "Please send the error log to support for analysis.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                          "Please send the error log to support for analysis.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
       }
       e.Handled = true;
     }

@@ -129,11 +129,11 @@ namespace RENDANOR.MDF.Sorter.ViewModels
     {
       if (e.Cancelled) //e.cancel is not set to true if error occurs
       {
-        DXMessageBox.Show("Sorting cancelled!", "Information", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        DXMessageBox.Show("Sorting cancelled!", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
       }
       else if (e.Error == null)
       {
-        DXMessageBox.Show("Files sorted!", "Information", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        DXMessageBox.Show("Files sorted!", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
       }
       else
       {
